@@ -336,7 +336,7 @@ internal sealed class Engine : IDisposable {
   void NetworkChanged(object sender,EventArgs args) { lock(gate) current?.QueueNetworkChange(); }
 
   internal JObject Status() {
-    lock(gate) return current==null?JObject.FromObject(new{status="stopped",recoveryAttempt=0,retryAfterMs=0}):current.Read();
+    lock(gate) return current==null?JObject.FromObject(new{phase="stopped",recoveryAttempt=0,retryAfterMs=0}):current.Read();
   }
 
   internal void Stop() {
@@ -360,7 +360,7 @@ internal sealed class Engine : IDisposable {
     readonly object gate=new object();
     readonly CancellationTokenSource cancel=new CancellationTokenSource();
     readonly CoreRecovery recovery=new CoreRecovery();readonly RouteRecovery pathRecovery=new RouteRecovery();
-    JObject state=JObject.FromObject(new{status="starting"});
+    JObject state=JObject.FromObject(new{phase="starting"});
     ICoreRuntime runtime;CancellationTokenSource starting;
     int revision,networkRequested;
     bool automatic;
@@ -432,7 +432,7 @@ internal sealed class Engine : IDisposable {
 
     void Retrying(string message,string errorCode) {
       automatic=true;
-      state=JObject.FromObject(new{status="reconnecting",startedAt=startedAt,error=message,errorCode=errorCode,protocol=pathRecovery.Protocol,dnsProvider=pathRecovery.DnsProvider});
+      state=JObject.FromObject(new{phase="reconnecting",startedAt=startedAt,error=message,errorCode=errorCode,protocol=pathRecovery.Protocol,dnsProvider=pathRecovery.DnsProvider});
     }
 
     async Task Release(ICoreRuntime owned) {
@@ -498,7 +498,7 @@ internal sealed class Engine : IDisposable {
                     }
                     if(released==null&&!recovery.Waiting) {
                       string state=snapshot.Checked&&snapshot.Reachable?"connected":automatic?"reconnecting":!snapshot.Checked?"starting":"degraded";
-                      this.state=JObject.FromObject(new{status=state,startedAt=startedAt,upload=snapshot.Upload,download=snapshot.Download
+                      this.state=JObject.FromObject(new{phase=state,startedAt=startedAt,upload=snapshot.Upload,download=snapshot.Download
                         ,delay=snapshot.Delay,recoveryAttempt=snapshot.RecoveryAttempt
                         ,errorCode=snapshot.Reachable?null:snapshot.ErrorCode,protocol=snapshot.Protocol
                         ,dnsProvider=pathRecovery.DnsProvider,dnsFailure=snapshot.DnsFailure,recoveryState=snapshot.RecoveryState

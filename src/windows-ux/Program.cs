@@ -21,7 +21,7 @@ namespace DordeVia {
    Smoke = TraySmoke || (args.Length==1 && args[0]=="--smoke-ui");
    Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
    bool created;
-   string id = WindowsIdentity.GetCurrent().User.Value + (Smoke ? "-smoke" : "");
+   string id = (Environment.OSVersion.Platform == PlatformID.Win32NT ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName) + (Smoke ? "-smoke" : "");
    ShowMessage = RegisterWindowMessage("DORDEVIA_SHOW_" + id);
    using(new Mutex(true, "Local\\DordeVia-" + id, out created)){
     if(!created){ PostMessage(new IntPtr(0xffff), ShowMessage, IntPtr.Zero, IntPtr.Zero); return; }
