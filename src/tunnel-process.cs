@@ -432,7 +432,7 @@ internal sealed class Engine : IDisposable {
 
     void Retrying(string message,string errorCode) {
       automatic=true;
-      state=JObject.FromObject(new{phase="reconnecting",startedAt=startedAt,error=message,errorCode=errorCode,protocol=pathRecovery.Protocol,dnsProvider=pathRecovery.DnsProvider});
+      state=JObject.FromObject(new{phase="reconnecting",startedAt=startedAt,message=message,errorCode=errorCode,protocol=pathRecovery.Protocol,dnsProvider=pathRecovery.DnsProvider});
     }
 
     async Task Release(ICoreRuntime owned) {
@@ -502,7 +502,7 @@ internal sealed class Engine : IDisposable {
                         ,delay=snapshot.Delay,recoveryAttempt=snapshot.RecoveryAttempt
                         ,errorCode=snapshot.Reachable?null:snapshot.ErrorCode,protocol=snapshot.Protocol
                         ,dnsProvider=pathRecovery.DnsProvider,dnsFailure=snapshot.DnsFailure,recoveryState=snapshot.RecoveryState
-                        ,error=snapshot.Reachable?null:(snapshot.RecoveryMessage??"VPN запущен, но проверка соединения не прошла.")});
+                        ,message=snapshot.Reachable?null:(snapshot.RecoveryMessage??"VPN запущен, но проверка соединения не прошла.")});
                     }
                   }
                 }

@@ -60,7 +60,7 @@ if (typeof document !== 'undefined') {
   function show(value) {
     state = value || { phase: 'stopped' };
     $('phase').textContent = phases[state.phase] || state.phase;
-    $('error').textContent = state.error || state.message || '';
+    $('error').textContent = state.message || '';
     const details = [];
     if (state.delay > 0) details.push('задержка ' + state.delay + ' мс');
     if (state.upload != null) details.push('отправлено ' + state.upload + ' Б');

@@ -48,7 +48,7 @@ namespace Microsoft.Web.WebView2.WinForms
         void Show(JObject parameters)
         {
             var old = frame;
-            frame = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)parameters["data"])));
+            using (var image = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)parameters["data"])))) frame = new Bitmap(image);
             old?.Dispose();
             Invalidate();
         }
