@@ -180,9 +180,9 @@ internal sealed class MainForm : Form {
                     return "data:image/" + (ext == ".png" ? "png" : ext == ".webp" ? "webp" : "jpeg") + ";base64," + Convert.ToBase64String(File.ReadAllBytes(dialog.FileName));
                 } }
             case "portal":
-                Process.Start(new ProcessStartInfo("https://it.corp-portal.example/vpn/") { UseShellExecute = true }); return true;
+                Process.Start(Browser("https://it.corp-portal.example/vpn/")); return true;
             case "updatesPage":
-                Process.Start(new ProcessStartInfo("https://it.corp-portal.example/vpn/apps/") { UseShellExecute = true }); return true;
+                Process.Start(Browser("https://it.corp-portal.example/vpn/apps/")); return true;
             case "updateStatus": return await updates.CheckAsync(p, formLifetime.Token);
             case "start": {
                 string generation = (string)p["connectionGeneration"] ?? intent.Token; if (!intent.Matches(generation)) return false;
@@ -216,6 +216,11 @@ internal sealed class MainForm : Form {
                 finally { commands.Release(); } }
             default: throw new Exception("Неизвестная команда");
         }
+    }
+
+    // Mono's shell execute gives up on a URL once it has found xdg-open, so off Windows xdg-open is started directly.
+    private static ProcessStartInfo Browser(string url) {
+        return Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(url) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", url) { UseShellExecute = false };
     }
 
     private Task State(JObject value, string expectedGeneration = null) {
