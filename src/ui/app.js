@@ -127,7 +127,7 @@ if (typeof document !== 'undefined') {
       const behind = answer.latest_version !== version ? 'доступна версия ' + answer.latest_version : 'установлена последняя версия';
       $('updates').textContent = 'Версия ' + version + ': ' + behind + ' (минимальная ' + answer.minimum_version + '); ' + (statuses[answer.profile_status] || answer.profile_status) +
         (answer.profile_reason !== 'none' ? ' (' + answer.profile_reason + ')' : '');
-    } catch (error) { $('updates-error').textContent = error.message; }
+    } catch (error) { $('updates').textContent = ''; $('updates-error').textContent = error.message; }
   });
 
   call('ready').then(ready => {
