@@ -67,6 +67,7 @@ namespace DordeVia.Tests
                         if ((string)state["phase"] == "connected" && (long)state["upload"] > 0) break;
                     }
                     Assert.Equal("connected", (string)state["phase"]);
+                    Assert.Null(state["error"]); // the Broker takes any "error" for a failed call
                     Assert.True((long)state["delay"] > 0);
                     Assert.True((long)state["download"] > 0);
                     Assert.Equal("stopped", (string)call("stop", null)["phase"]);
