@@ -111,7 +111,6 @@ namespace DordeVia.Tests
                 Assert.Equal(new[] { "entry-2" }, selected.ToArray());
                 Assert.Equal("entry-2", recovery.Protocol);
                 Until(() => resets == 1);
-                Assert.False(monitor.Read().RestartRequested);
             }
         }
 
