@@ -64,7 +64,6 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
         internal event Action<JObject> ScreencastFrame;
-        internal string Source { get { return source; } }
 
         CoreWebView2(CoreWebView2Environment environment)
         {
