@@ -502,7 +502,7 @@ internal sealed class Engine : IDisposable {
                         ,delay=snapshot.Delay,recoveryAttempt=snapshot.RecoveryAttempt
                         ,errorCode=snapshot.Reachable?null:snapshot.ErrorCode,protocol=snapshot.Protocol
                         ,dnsProvider=pathRecovery.DnsProvider,dnsFailure=snapshot.DnsFailure,recoveryState=snapshot.RecoveryState
-                        ,message=snapshot.Reachable?null:(snapshot.RecoveryMessage??"VPN запущен, но проверка соединения не прошла.")});
+                        ,message=snapshot.Reachable?null:(snapshot.RecoveryMessage??(snapshot.Checked?"VPN запущен, но проверка соединения не прошла.":null))});
                     }
                   }
                 }

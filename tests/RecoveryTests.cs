@@ -19,7 +19,7 @@ namespace DordeVia.Tests
 
         sealed class Core : ICoreRuntime
         {
-            public Core(RouteRecovery recovery) { Monitor = new ConnectionMonitor((url, t) => Task.FromResult(30L), t => Task.FromResult(new JObject { ["uploadTotal"] = 1, ["downloadTotal"] = 2 }), recovery: recovery); }
+            public Core(RouteRecovery recovery, Func<string, CancellationToken, Task<long>> probe = null) { Monitor = new ConnectionMonitor(probe ?? ((url, t) => Task.FromResult(30L)), t => Task.FromResult(new JObject { ["uploadTotal"] = 1, ["downloadTotal"] = 2 }), recovery: recovery); }
             public bool HasExited { get { return false; } }
             public int ExitCode { get { return 0; } }
             public ConnectionMonitor Monitor { get; }
@@ -53,6 +53,20 @@ namespace DordeVia.Tests
                 Assert.Equal(30, (long)engine.Status()["delay"]);
                 engine.Stop();
                 Assert.Equal("stopped", (string)engine.Status()["phase"]);
+            }
+        }
+
+        [Fact]
+        public void StartingSessionReportsNoFailedCheckBeforeTheFirstCheck()
+        {
+            var never = new TaskCompletionSource<long>();
+            using (var engine = new Engine((config, cancel, recovery) => new Core(recovery, (url, t) => never.Task), wait: (ms, cancel) => Task.Delay(10, cancel)))
+            {
+                engine.Start(Configs.Basic());
+                Until(() => engine.Status()["upload"] != null);
+                var status = engine.Status();
+                Assert.Equal("starting", (string)status["phase"]);
+                Assert.Null((string)status["message"]);
             }
         }
 
