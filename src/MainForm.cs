@@ -17,7 +17,7 @@ namespace DordeVia {
 internal sealed class MainForm : Form {
     private readonly WebView2 web = new WebView2();
     private readonly Broker broker = new Broker();
-    private readonly ClientUpdates updates = new ClientUpdates("0.1.20");
+    private readonly ClientUpdates updates = new ClientUpdates(Program.Version);
     private readonly CancellationTokenSource formLifetime = new CancellationTokenSource();
     private readonly SemaphoreSlim commands = new SemaphoreSlim(1, 1);
     private readonly ConnectionIntent intent = new ConnectionIntent();
@@ -161,7 +161,7 @@ internal sealed class MainForm : Form {
                 state["connectionGeneration"] = intent.Token;
                 string profile = null, path = Path.Combine(data, "profile.bin");
                 if (File.Exists(path)) profile = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser));
-                return new { platform = "windows", version = "0.1.20", profile, status = state };
+                return new { platform = "windows", version = Program.Version, profile, status = state };
             case "save": {
                 string stored = (string)p["stored"]; if (stored == null || stored.Length > 40000) throw new Exception("Некорректный профиль");
                 JObject.Parse(stored);
