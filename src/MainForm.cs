@@ -11,7 +11,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-#pragma warning disable CS0108, CS0109
 
 namespace DordeVia {
 internal sealed class MainForm : Form {
