@@ -154,7 +154,7 @@ internal sealed class MainForm : Form {
         }
     }
 
-    private async Task<object> Dispatch(string method, JObject p) {
+    private async Task<object> Dispatch(string method, JObject payload) {
         switch (method) {
             case "ready":
                 state["connectionGeneration"] = intent.Token;
@@ -162,7 +162,7 @@ internal sealed class MainForm : Form {
                 if (File.Exists(path)) profile = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser));
                 return new { platform = "windows", version = Program.Version, profile, status = state };
             case "save": {
-                string stored = (string)p["stored"]; if (stored == null || stored.Length > 40000) throw new Exception("Некорректный профиль");
+                string stored = (string)payload["stored"]; if (stored == null || stored.Length > 40000) throw new Exception("Некорректный профиль");
                 JObject.Parse(stored);
                 string file = Path.Combine(data, "profile.bin"), temp = file + ".tmp";
                 File.WriteAllBytes(temp, ProtectedData.Protect(Encoding.UTF8.GetBytes(stored), null, DataProtectionScope.CurrentUser));
@@ -170,7 +170,7 @@ internal sealed class MainForm : Form {
                 return true; }
             case "clipboard": return Clipboard.ContainsText() ? Clipboard.GetText() : "";
             case "file": {
-                bool image = (bool?)p["image"] ?? false;
+                bool image = (bool?)payload["image"] ?? false;
                 using (var dialog = new OpenFileDialog { Filter = !image ? "Профиль VLESS|*.txt;*.conf" : "QR-код|*.png;*.jpg;*.jpeg;*.webp", CheckFileExists = true }) {
                     if (dialog.ShowDialog(this) != DialogResult.OK) return null;
                     var info = new FileInfo(dialog.FileName); if (info.Length > (!image ? 32768 : 10000000)) throw new Exception("Файл слишком большой");
@@ -182,26 +182,26 @@ internal sealed class MainForm : Form {
                 Process.Start(Browser("https://it.corp-portal.example/vpn/")); return true;
             case "updatesPage":
                 Process.Start(Browser("https://it.corp-portal.example/vpn/apps/")); return true;
-            case "updateStatus": return await updates.CheckAsync(p, formLifetime.Token);
+            case "updateStatus": return await updates.CheckAsync(payload, formLifetime.Token);
             case "start": {
-                string generation = (string)p["connectionGeneration"] ?? intent.Token; if (!intent.Matches(generation)) return false;
+                string generation = (string)payload["connectionGeneration"] ?? intent.Token; if (!intent.Matches(generation)) return false;
                 await commands.WaitAsync();
                 try {
                     if (exiting || IsDisposed || !intent.Matches(generation)) return false;
                     await State(JObject.FromObject(new { phase = "starting" }));
-                    var prepared = await WorkTunnelRouting.PrepareAsync((string)p["config"]);
+                    var prepared = await WorkTunnelRouting.PrepareAsync((string)payload["config"]);
                     if (exiting || IsDisposed || !intent.Matches(generation)) return false;
                     await broker.Ensure();
                     if (exiting || IsDisposed) { broker.Dispose(); return false; }
                     if (!intent.Matches(generation)) return false;
-                    JObject s = await broker.Call("start", prepared);
+                    JObject reply = await broker.Call("start", prepared);
                     if (!intent.Matches(generation)) return false;
-                    await State(s); return true;
+                    await State(reply); return true;
                 }
                 catch (Exception ex) { if (!intent.Matches(generation)) return false; await State(JObject.FromObject(new { phase = "error", message = Program.Error(ex) })); throw; }
                 finally { commands.Release(); } }
             case "stop": {
-                if (!intent.Stop((bool?)p["reconfigure"] ?? false, (string)p["connectionGeneration"])) return false;
+                if (!intent.Stop((bool?)payload["reconfigure"] ?? false, (string)payload["connectionGeneration"])) return false;
                 // Invalidate first: a status poll may hold the command semaphore while
                 // shutting down the broker after an app-level exception. Do not touch
                 // that semaphore until this lifecycle has released or aborted it.
