@@ -113,11 +113,11 @@ internal sealed class Engine : IDisposable {
     auto["outbounds"]=southern?new JArray("entry-2","entry-1","primary"):new JArray("primary","entry-1");
     if(!JToken.DeepEquals(output[0],selector)||!JToken.DeepEquals(output[output.Count-2],auto))
       throw new IOException("Invalid automatic route policy");
-    var source2=(JObject)source.DeepClone();
-    var sourceOutbounds=(JArray)source2["outbounds"];sourceOutbounds.RemoveAt(sourceOutbounds.Count-2);
+    var selectorSource=(JObject)source.DeepClone();
+    var sourceOutbounds=(JArray)selectorSource["outbounds"];sourceOutbounds.RemoveAt(sourceOutbounds.Count-2);
     sourceOutbounds[0]["outbounds"]=new JArray(members.Skip(1).Select(x=>x.DeepClone()));
     sourceOutbounds[0]["default"]="primary";
-    var config=Validate(source2.ToString(Formatting.None));
+    var config=Validate(selectorSource.ToString(Formatting.None));
     var outbounds=(JArray)config["outbounds"];outbounds[0]=selector;outbounds.Insert(outbounds.Count-1,auto);
     return config;
   }
@@ -293,9 +293,9 @@ internal sealed class Engine : IDisposable {
   }
 
   internal static string [] ProtocolCandidates(JObject config){
-    var c=Validate(config.ToString(Formatting.None));
-    if(!((string)c["outbounds"][0]["type"]=="selector")||!((string)c["outbounds"][0]["default"]!="auto")) return new string[0];
-    return ((JArray)c["outbounds"][0]["outbounds"]).Values<string>().ToArray();
+    var validated=Validate(config.ToString(Formatting.None));
+    if((string)validated["outbounds"][0]["type"]!="selector"||(string)validated["outbounds"][0]["default"]=="auto") return new string[0];
+    return ((JArray)validated["outbounds"][0]["outbounds"]).Values<string>().ToArray();
   }
 
   internal void Start(string text) {
@@ -474,31 +474,31 @@ internal sealed class Engine : IDisposable {
               }
             }
 
-            ICoreRuntime active2;lock(gate)active2=runtime;
-            if(active2!=null){
+            ICoreRuntime running;lock(gate)running=runtime;
+            if(running!=null){
               faultStage="process";
-              bool exited=active2.HasExited;int exitCode=exited?active2.ExitCode:-1;
+              bool exited=running.HasExited;int exitCode=exited?running.ExitCode:-1;
               faultStage="monitor";
-              if(active2.Monitor.Completion.IsFaulted)throw active2.Monitor.Completion.Exception.GetBaseException();
-              if(active2.Monitor.Completion.IsCompleted&&!exited)throw new IOException("Connection monitor stopped");
+              if(running.Monitor.Completion.IsFaulted)throw running.Monitor.Completion.Exception.GetBaseException();
+              if(running.Monitor.Completion.IsCompleted&&!exited)throw new IOException("Connection monitor stopped");
               lock(gate){
                 if(!cancel.IsCancellationRequested){
                   faultStage="clock";long now=Now();
-                  if(exited){runtime=null;released=active2;recovery.Failed(now);
+                  if(exited){runtime=null;released=running;recovery.Failed(now);
                     Retrying("Сетевое ядро остановилось (код "+exitCode+"). Повторное подключение VPN."
                       ,"process_exit_"+exitCode);}
                   else{
-                    faultStage="monitor";var snapshot=active2.Monitor.Read();
+                    faultStage="monitor";var snapshot=running.Monitor.Read();
                     if(snapshot.RecoveryMessage!=null)automatic=true;
                     if(snapshot.Checked&&snapshot.Reachable){recovery.CancelPending();recovery.Stable(snapshot.HealthyFor);}
                     else if(snapshot.Checked&&snapshot.RestartRequested){
                       recovery.Failed(now);
                       Retrying("Повторное подключение VPN после длительной ошибки проверки соединения.",snapshot.ErrorCode);
-                      if(recovery.TryBegin(now)){runtime=null;released=active2;immediate=true;}
+                      if(recovery.TryBegin(now)){runtime=null;released=running;immediate=true;}
                     }
                     if(released==null&&!recovery.Waiting) {
-                      string state=snapshot.Checked&&snapshot.Reachable?"connected":automatic?"reconnecting":!snapshot.Checked?"starting":"degraded";
-                      this.state=JObject.FromObject(new{phase=state,startedAt=startedAt,upload=snapshot.Upload,download=snapshot.Download
+                      string phase=snapshot.Checked&&snapshot.Reachable?"connected":automatic?"reconnecting":!snapshot.Checked?"starting":"degraded";
+                      state=JObject.FromObject(new{phase,startedAt=startedAt,upload=snapshot.Upload,download=snapshot.Download
                         ,delay=snapshot.Delay,recoveryAttempt=snapshot.RecoveryAttempt
                         ,errorCode=snapshot.Reachable?null:snapshot.ErrorCode,protocol=snapshot.Protocol
                         ,dnsProvider=pathRecovery.DnsProvider,dnsFailure=snapshot.DnsFailure,recoveryState=snapshot.RecoveryState
