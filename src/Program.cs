@@ -30,7 +30,7 @@ namespace DordeVia {
   }
 
   public static string Error(Exception ex){
-   if(ex is System.ComponentModel.Win32Exception && ((System.ComponentModel.Win32Exception)ex).NativeErrorCode==1223) return "Разрешение Windows отменено. Для VPN необходимо подтвердить системный запрос.";
+   if(ex is System.ComponentModel.Win32Exception win32 && win32.NativeErrorCode==1223) return "Разрешение Windows отменено. Для VPN необходимо подтвердить системный запрос.";
    return "Не удалось выполнить действие. " + Regex.Replace(ex.Message, @"[0-9a-fA-F]{8}-[0-9a-fA-F-]{27,}|vless://\S+", "[ключ скрыт]");
   }
  }
