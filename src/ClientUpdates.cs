@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Security.Authentication;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -18,8 +19,8 @@ namespace DordeVia
 {
     internal sealed class ClientUpdates : IDisposable
     {
-        static readonly System.Text.RegularExpressions.Regex Hash = new System.Text.RegularExpressions.Regex(@"\A[0-9a-f]{64}\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-        static readonly System.Text.RegularExpressions.Regex Version = new System.Text.RegularExpressions.Regex(@"\A(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        static readonly Regex Hash = new Regex(@"\A[0-9a-f]{64}\z", RegexOptions.CultureInvariant);
+        static readonly Regex Version = new Regex(@"\A(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\z", RegexOptions.CultureInvariant);
         internal const string StatusEndpoint = "https://it.updates.example/vpn/client/status/";
         internal const string UpdatesPage = "https://it.updates.example/vpn/apps/";
         internal const string Unavailable = "Update status is unavailable.";
@@ -34,8 +35,8 @@ namespace DordeVia
             : this(appVersion, DeadlineMilliseconds) { }
 
         readonly object transportGate = new object();
-        readonly System.Threading.CancellationTokenSource lifetime = new System.Threading.CancellationTokenSource();
-        readonly System.Threading.SemaphoreSlim active = new System.Threading.SemaphoreSlim(1, 1);
+        readonly CancellationTokenSource lifetime = new CancellationTokenSource();
+        readonly SemaphoreSlim active = new SemaphoreSlim(1, 1);
 
         ClientUpdates(string appVersion, int timeoutMilliseconds)
         {
@@ -303,7 +304,7 @@ namespace DordeVia
             return new IOException(Unavailable);
         }
 
-        static void ReleaseWhenDone(Task operation, System.Threading.SemaphoreSlim gate)
+        static void ReleaseWhenDone(Task operation, SemaphoreSlim gate)
         {
             operation.ContinueWith(
                 delegate(Task done) { var ignored = done.Exception; gate.Release(); },
