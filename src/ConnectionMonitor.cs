@@ -168,7 +168,7 @@ namespace DordeVia
                             {
                                 samplingRequest.Token.ThrowIfCancellationRequested();
                                 // Keep the last traffic snapshot; stale counters are safer than
-                                // executing reconnect recovery because Xray stats failed once.
+                                // executing reconnect recovery because the core's traffic stats failed once.
                             }
                             samplingRequest.Token.ThrowIfCancellationRequested();
                             var currentState = Read();
