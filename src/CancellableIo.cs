@@ -32,14 +32,14 @@ namespace DordeVia {
 
         internal static async Task<T> Deadline<T>(Func<CancellationToken,Task<T>> operation, int milliseconds, CancellationToken cancel, Func<int,CancellationToken,Task> wait) {
             using (var stop = CancellationTokenSource.CreateLinkedTokenSource(cancel))
-            using (var api = CancellationTokenSource.CreateLinkedTokenSource(cancel)) {
+            using (var timer = CancellationTokenSource.CreateLinkedTokenSource(cancel)) {
                 var root = operation(stop.Token); Observe(root);
-                var timeout = wait(milliseconds, api.Token); Observe(timeout);
+                var timeout = wait(milliseconds, timer.Token); Observe(timeout);
                 try {
                     await Wait(Task.WhenAny(root, timeout), cancel).ConfigureAwait(false);
                     if (!root.IsCompleted) { await timeout.ConfigureAwait(false); throw new TimeoutException("VPN control operation timed out"); }
                     return await Result(root, cancel).ConfigureAwait(false);
-                } finally { stop.Cancel(); api.Cancel(); }
+                } finally { stop.Cancel(); timer.Cancel(); }
             }
         }
     }
